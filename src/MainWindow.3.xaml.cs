@@ -302,7 +302,7 @@ namespace WorkLog
                 close.MouseEnter += (_, _) => close.Foreground = (Brush)FindResource("DangerBrush");
                 close.MouseLeave += (_, _) => close.Foreground = (Brush)FindResource("MutedBrush");
                 close.MouseLeftButtonDown += (_, ev) => { ev.Handled = true; }; // 닫기 버튼 클릭이 탭 전환으로 번지지 않게
-                close.MouseLeftButtonUp += (_, ev) => { ev.Handled = true; Close(e); };
+                close.MouseLeftButtonUp += (_, ev) => { ev.Handled = true; CloseTab(e); };
                 contentPanel.Children.Add(close);
             }
             var b = new Border { CornerRadius = new CornerRadius(8), Padding = new Thickness(12, 6, pinned ? 12 : 8, 6), Margin = new Thickness(0, 0, 4, 0), Cursor = Cursors.Hand, Background = cur ? (Brush)FindResource("CardBrush") : Brushes.Transparent, BorderBrush = (Brush)FindResource("LineBrush"), BorderThickness = new Thickness(cur ? 1 : 0), ToolTip = e + (pinned ? "  (고정됨)" : ""), Child = contentPanel };
@@ -315,7 +315,7 @@ namespace WorkLog
             b.MouseLeftButtonDown += (_, ev) => { if (_tabs.Count > 1) { _tabDragEntry = e; _tabDragStart = ev.GetPosition(this); } };
             // Middle-click or double-click closes an unpinned tab. Other releases end any pending
             // drag and switch to the tab.
-            b.MouseUp += (_, ev) => { if ((ev.ChangedButton == MouseButton.Middle || (ev.ChangedButton == MouseButton.Left && ev.ClickCount == 2)) && !pinned) { ev.Handled = true; Close(e); } else if (ev.LeftButton == MouseButtonState.Released) { _tabDragEntry = null; _tabDragStart = null; Show(e); } };
+            b.MouseUp += (_, ev) => { if ((ev.ChangedButton == MouseButton.Middle || (ev.ChangedButton == MouseButton.Left && ev.ClickCount == 2)) && !pinned) { ev.Handled = true; CloseTab(e); } else if (ev.LeftButton == MouseButtonState.Released) { _tabDragEntry = null; _tabDragStart = null; Show(e); } };
             b.PreviewMouseLeftButtonDown += (_, _) => { _tabDragEntry = e; _tabDragStart = null; };
             b.DragOver += (_, ev) => { if (_tabDragEntry != null && !ev.Data.GetDataPresent(TabDragFormat)) { ev.Effects = DragDropEffects.Move; ev.Handled = true; } };
             b.DragLeave += (_, _) => { b.BorderBrush = origBrush; b.BorderThickness = origThick; };
@@ -356,11 +356,11 @@ namespace WorkLog
             var menu = new ContextMenu();
             // Pinned state is re-read at click time, because the label was fixed when the tab was
             // built.
-            menu.Items.Add(Mi(pinned ? "탭 고정 해제" : "탭 고정", () => { if (IsPinnedTab(e)) UnpinTab(e); else PinTab(e); }));
-            menu.Items.Add(Mi("왼쪽으로 이동", () => MoveTab(e, -1)));
-            menu.Items.Add(Mi("오른쪽으로 이동", () => MoveTab(e, 1)));
+            menu.Items.Add(Mi(pinned ? "탭 고정 해제" : "탭 고정", () => TogglePinTab(e)));
+            menu.Items.Add(Mi("왼쪽으로 이동", () => MoveTabBy(e, -1)));
+            menu.Items.Add(Mi("오른쪽으로 이동", () => MoveTabBy(e, 1)));
             menu.Items.Add(new Separator());
-            menu.Items.Add(Mi(pinned ? "고정 탭 닫기" : "탭 닫기", () => Close(e)));
+            menu.Items.Add(Mi(pinned ? "고정 탭 닫기" : "탭 닫기", () => CloseTab(e, true, true)));
             menu.Items.Add(Mi("다른 탭 모두 닫기 (고정 탭 제외)", () => CloseOtherTabs(e)));
             menu.Items.Add(Mi("고정 탭 빼고 모두 닫기", CloseUnpinnedTabs));
             menu.Items.Add(Mi("모든 탭 닫기 (고정 탭 포함)", CloseAllTabs));

@@ -271,7 +271,7 @@ namespace WorkLog
             InfoTree.Drop += (_, e) => {
                 ClearDropMark();
                 var n = DraggedNote(e);
-                if (n != null && DropGroupAt(e.OriginalSource, out _) is { } g && g != n.Group) MoveNoteToGroup(n, g);
+                if (n != null && DropGroupAt(e.OriginalSource, out var _) is { } g && g != n.Group) MoveNoteToGroup(n, g);
                 e.Handled = true;
             };
         }

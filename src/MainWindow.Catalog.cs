@@ -443,18 +443,4 @@ public partial class MainWindow
     {
         ResultInfo.Text = msg;
     }
-
-    private sealed partial class ConnDialogState
-    {
-        public MainWindow Host = null!;
-        public ObservableCollection<Conn> list = null!;
-        public DataGrid grid = null!;
-        public Window OwnerWindow = null!;
-        public HashSet<Guid> live = [];
-
-        /// <summary>
-        /// A note with no ConnId never counts as missing. Only a non-null id absent from live does.
-        /// </summary>
-        public bool IsConnMissing(Entry x) => x.ConnId is { } id && !live.Contains(id);
-    }
 }

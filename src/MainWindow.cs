@@ -21,7 +21,7 @@ public partial class MainWindow : Window
     bool _saveWarned;
     const string TaskScheme = "worklog-task:";
     System.Windows.Media.Color _lastColor = System.Windows.Media.Color.FromRgb(220, 38, 38);
-    (Image img, double w, double h)? _imageResize; (Table t, int c, double w, double startPx)? _tableResize;
+    (Image img, double sx, double start)? _imageResize; (Table t, int i, double sx, double start)? _tableResize;
     bool _pasteRich, _syncingFormat;
     System.Windows.Controls.Primitives.Popup? _palette; CancellationTokenSource? _queryCts; Conn? _lastConn; bool _compact;
     double _resultH = 150;

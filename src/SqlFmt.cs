@@ -95,7 +95,7 @@ public static class SqlFmt
                     // INSERT INTO / DELETE FROM 은 한 구문으로 자기 줄에
                     if (up == "INSERT" && next == "INTO") { clause = "INSERT INTO"; Ln(); sb.Append(clause); i++; continue; }
                     if (up == "DELETE" && next == "FROM") { clause = "DELETE FROM"; Ln(); sb.Append(clause); i++; continue; }
-                    if (Clause.Contains(up)) { clause = up; Ln(); sb.Append(t); if (up == "UNION" && next == "ALL") { sb.Append(" ALL"); i++; } continue; }
+                    if (Clause.Contains(up)) { clause = up; Ln(); sb.Append(up); if (up == "UNION" && next == "ALL") { sb.Append(" ALL"); i++; } continue; }
                     // JOIN — LEFT/RIGHT/INNER/FULL/CROSS 또는 수식어 없는 JOIN 을 자기 줄에 둔다(수식어 뒤의 JOIN 은 같은 줄).
                     if (up == "LEFT" || up == "RIGHT" || up == "INNER" || up == "FULL" || up == "CROSS" || (up == "JOIN" && (sb.Length == 0 || !Regex.IsMatch(Last(sb), @"^(LEFT|RIGHT|INNER|FULL|CROSS|OUTER)$", RegexOptions.IgnoreCase)))) { Ln(); sb.Append(up); continue; }
                     // The flag stays set until the next top-level AND, so only the AND right after
