@@ -58,8 +58,8 @@ public sealed class DbSession : IDisposable
 
     public int Execute(string sql)
     {
+        // Both drivers run a command in the connection's open transaction.
         using var cmd = _conn.CreateCommand();
-        cmd.Transaction = _tx;
         cmd.CommandText = sql;
         return cmd.ExecuteNonQuery();
     }
