@@ -27,7 +27,7 @@ public static class Store
 
     static SqliteConnection? _db;
 
-    static SqliteConnection Db => _db ??= Open(FilePath, SqliteOpenMode.ReadWriteCreate);
+    static SqliteConnection Database => _db ??= Open(FilePath, SqliteOpenMode.ReadWriteCreate);
 
     static SqliteConnection Open(string file, SqliteOpenMode mode)
     {
@@ -60,7 +60,7 @@ public static class Store
     {
         var backup = Path.Combine(BackupDir, $"{Path.GetFileNameWithoutExtension(FilePath)}-{DateTime.Today:yyyyMMdd}.db");
         if (File.Exists(FilePath) && !File.Exists(backup)) CopyTo(backup);
-        return ReadData(Db);
+        return ReadData(Database);
     }
 
     static Data ReadData(SqliteConnection c)
@@ -72,17 +72,17 @@ public static class Store
     // 한 트랜잭션: JSON, 읽어 둔 본문, 목록(Entries·Trash) 어디에도 없는 노트의 본문 삭제.
     public static void Save(Data d)
     {
-        using var tx = Db.BeginTransaction();
-        Exec(Db, tx, "insert or replace into data (id, json) values (1, $json)", ("$json", JsonSerializer.Serialize(d, Json)));
+        using var tx = Database.BeginTransaction();
+        Exec(Database, tx, "insert or replace into data (id, json) values (1, $json)", ("$json", JsonSerializer.Serialize(d, Json)));
         var keep = new HashSet<string>();
         foreach (var e in d.Entries.Concat(d.Trash))
         {
             keep.Add(e.Id.ToString());
             if (e.BodyIfLoaded is { } body)
-                Exec(Db, tx, "insert or replace into body (id, body) values ($id, $body)", ("$id", e.Id.ToString()), ("$body", body));
+                Exec(Database, tx, "insert or replace into body (id, body) values ($id, $body)", ("$id", e.Id.ToString()), ("$body", body));
         }
-        foreach (var id in BodyIds(Db, tx).Where(id => !keep.Contains(id)))
-            Exec(Db, tx, "delete from body where id = $id", ("$id", id));
+        foreach (var id in BodyIds(Database, tx).Where(id => !keep.Contains(id)))
+            Exec(Database, tx, "delete from body where id = $id", ("$id", id));
         tx.Commit();
     }
 
@@ -95,7 +95,7 @@ public static class Store
         return ids;
     }
 
-    public static string LoadBody(Guid id) => LoadBody(Db, id);
+    public static string LoadBody(Guid id) => LoadBody(Database, id);
 
     static string LoadBody(SqliteConnection c, Guid id)
     {
@@ -126,7 +126,7 @@ public static class Store
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         using var to = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString());
         to.Open();
-        Db.BackupDatabase(to);
+        Database.BackupDatabase(to);
     }
 
     public static void Close() { _db?.Dispose(); _db = null; }
