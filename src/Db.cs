@@ -24,6 +24,8 @@ public static class Db
         // Npgsql cancels on the token itself; the Oracle driver is asked through Cancel.
         using var cancel = c.Provider == "Oracle" ? ct.Register(cmd.Cancel) : default;
         await using var r = await cmd.ExecuteReaderAsync(ct);
+        // ODP.NET throws for a NUMBER wider than decimal (1/3, AVG); it gives the value rounded instead.
+        if (r is OracleDataReader o) o.SuppressGetDecimalInvalidCastException = true;
         var t = new DataTable();
         for (int i = 0; i < r.FieldCount; i++)
         {
@@ -37,6 +39,8 @@ public static class Db
             r.GetValues(values);
             t.Rows.Add(values);
         }
+        // At the cap Npgsql would read and drop every remaining row on dispose; the server stops the query instead.
+        if (t.Rows.Count == maxRows && c.Provider != "Oracle") cmd.Cancel();
         return t;
     });
 }

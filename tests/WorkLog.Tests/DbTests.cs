@@ -47,6 +47,15 @@ public class DbTests
     }
 
     [Fact]
+    public async Task TheCapStopsTheRestOfTheQueryOnTheServer()
+    {
+        var started = DateTime.UtcNow;
+        var t = await Db.QueryAsync(Pg, "select g, md5(g::text), case when g = 100001 then pg_sleep(30)::text end from generate_series(1, 100001) g", default, 10);
+        Assert.Equal(10, t.Rows.Count);
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task DmlRunsInOneTransactionUntilCommitOrRollback()
     {
         Run("drop table if exists dml_job; create table dml_job (id int primary key, qty int not null);" +
