@@ -439,6 +439,7 @@ public partial class MainWindow : Window
                 }
                 doc.Blocks.Add(list);
             }
+            WireTasks();
         }
         catch (Exception ex)
         {
