@@ -242,7 +242,7 @@ public class FileViewer : Window
                     break;
                 case AutolinkInline auto:
                     var h2 = new Hyperlink(new Run(auto.Url)) { Foreground = Link, Tag = auto.Url };
-                    h2.Click += (_, _) => Go(auto.Url);
+                    h2.Click += (_, _) => Go(auto.IsEmail ? "mailto:" + auto.Url : auto.Url);
                     into.Add(h2);
                     break;
                 case TaskList tl:
@@ -266,8 +266,11 @@ public class FileViewer : Window
             var bmp = new BitmapImage();
             bmp.BeginInit(); bmp.CacheOption = BitmapCacheOption.OnLoad; bmp.UriSource = src; bmp.EndInit();
             // Width is capped at 760, so a 1200 px wide image shows at 760 and a 400 px one keeps
-            // its own size.
-            return new InlineUIContainer(new System.Windows.Controls.Image { Source = bmp, Stretch = Stretch.Uniform, MaxWidth = 760, Width = Math.Min(bmp.Width, 760) });
+            // its own size. A web image is still downloading here, so its width is set once it has
+            // arrived.
+            var img = new System.Windows.Controls.Image { Source = bmp, Stretch = Stretch.Uniform, MaxWidth = 760, Width = Math.Min(bmp.Width, 760) };
+            if (bmp.IsDownloading) bmp.DownloadCompleted += (_, _) => img.Width = Math.Min(bmp.Width, 760);
+            return new InlineUIContainer(img);
         }
         catch { return new Run("[그림: " + url + "]") { Foreground = Muted }; }
     }

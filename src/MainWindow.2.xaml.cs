@@ -104,7 +104,7 @@ public partial class MainWindow
         var tb = Up<Table>(c)!; int i = Up<TableRow>(c)!.Cells.IndexOf(c);
         // With one column left, deleting it would leave an empty table, so the table goes.
         if (tb.Columns.Count == 1) { DelTable(c); return; }
-        tb.Columns.RemoveAt(i);
+        if (i < tb.Columns.Count) tb.Columns.RemoveAt(i);
         foreach (var g in tb.RowGroups) foreach (var r in g.Rows) if (i < r.Cells.Count) r.Cells.RemoveAt(i);
         Dirty();
     }

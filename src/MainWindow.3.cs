@@ -326,6 +326,10 @@ public partial class MainWindow : Window
                     Effect = new DropShadowEffect { BlurRadius = 12, Opacity = 0.25, ShadowDepth = 3 }
                 }
             };
+            // While the palette is open the button takes no clicks, so a click on it only closes
+            // the palette instead of reopening it.
+            _palette.Opened += (_, _) => ColorMenuBtn.IsHitTestVisible = false;
+            _palette.Closed += (_, _) => ColorMenuBtn.IsHitTestVisible = true;
         }
         _palette.IsOpen = !_palette.IsOpen;
 
@@ -372,8 +376,8 @@ public partial class MainWindow : Window
         Entry? entry = Selected();
         if (entry == null || entry.Kind != "work")
             return;
-        // The entry is opened and its state committed before the await, so the PR blocks land in
-        // that entry's document.
+        // The entry is opened and its state committed before the await, and opened again after it
+        // if the user moved on, so the PR blocks land in that entry's document.
         if (entry != _cur)
             Open(entry);
         try
@@ -386,6 +390,8 @@ public partial class MainWindow : Window
                 return;
             }
 
+            if (entry != _cur)
+                Show(entry);
             FlowDocument doc = Editor.Document;
             doc.Blocks.Add(new Paragraph(new Run($"Git PR ({entry.Date:yyyy-MM-dd})"))
             {

@@ -212,11 +212,12 @@ namespace WorkLog
         void NewSample()
         {
             // Current edits are saved before a new entry is added and shown.
-            SaveAll();
+            TrySave();
             var e = SeedSample(true);
             // Clearing and reassigning ItemsSource makes the combo box re-read the list, including
             // a connection just added.
-            ConnBox.ItemsSource = null; ConnBox.ItemsSource = _data.Conns;
+            var keep = ConnBox.SelectedItem;
+            ConnBox.ItemsSource = null; ConnBox.ItemsSource = _data.Conns; ConnBox.SelectedItem = keep;
             // A connection is selected only when none was selected before.
             if (ConnBox.SelectedIndex < 0 && _data.Conns.Count > 0) ConnBox.SelectedIndex = 0;
             Show(e);

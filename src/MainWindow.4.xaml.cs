@@ -434,7 +434,10 @@ namespace WorkLog
                     // Oracle stores unquoted names in upper case, so the name is upper-cased.
                     // Single quotes are doubled because the name is spliced into a string literal.
                     string t = parts[^1].ToUpperInvariant().Replace("'", "''");
-                    string o = parts.Length > 1 ? " and c.owner = upper('" + parts[0].Replace("'", "''") + "')" : "";
+                    // An unqualified name means the current schema's table when it has one, so a
+                    // namesake in another schema adds no key columns.
+                    string o = parts.Length > 1 ? " and c.owner = upper('" + parts[0].Replace("'", "''") + "')"
+                        : " and (c.owner = sys_context('USERENV', 'CURRENT_SCHEMA') or not exists (select 1 from all_tables x where x.owner = sys_context('USERENV', 'CURRENT_SCHEMA') and x.table_name = c.table_name))";
                     sql = $"select cc.column_name from all_constraints c join all_cons_columns cc on cc.owner = c.owner and cc.constraint_name = c.constraint_name " +
                           $"where c.constraint_type = 'P' and c.table_name = '{t}'{o} order by cc.position";
                 }

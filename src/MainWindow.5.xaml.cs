@@ -12,12 +12,36 @@ namespace WorkLog;
 public partial class MainWindow : Window
 {
     // ---------- 입력 헬퍼 (이름/값 → SQL) ----------
+    // PostgreSQL's reserved words (also those that may name a function or type) and Oracle's. ROWID
+    // stays bare, so the pseudo-column selected beside a row still matches it.
+    static readonly HashSet<string> PgReserved = new((
+        "all analyse analyze and any array as asc asymmetric authorization binary both case cast check " +
+        "collate collation column concurrently constraint create cross current_catalog current_date " +
+        "current_role current_schema current_time current_timestamp current_user default deferrable desc " +
+        "distinct do else end except false fetch for foreign freeze from full grant group having ilike in " +
+        "initially inner intersect into is isnull join lateral leading left like limit localtime " +
+        "localtimestamp natural not notnull null offset on only or order outer overlaps placing primary " +
+        "references returning right select session_user similar some symmetric system_user table " +
+        "tablesample then to trailing true union unique user using variadic verbose when where window " +
+        "with").Split(' '));
+    static readonly HashSet<string> OracleReserved = new((
+        "ACCESS ADD ALL ALTER AND ANY AS ASC AUDIT BETWEEN BY CHAR CHECK CLUSTER COLUMN COMMENT COMPRESS " +
+        "CONNECT CREATE CURRENT DATE DECIMAL DEFAULT DELETE DESC DISTINCT DROP ELSE EXCLUSIVE EXISTS FILE " +
+        "FLOAT FOR FROM GRANT GROUP HAVING IDENTIFIED IMMEDIATE IN INCREMENT INDEX INITIAL INSERT INTEGER " +
+        "INTERSECT INTO IS LEVEL LIKE LOCK LONG MAXEXTENTS MINUS MLSLABEL MODE MODIFY NOAUDIT NOCOMPRESS " +
+        "NOT NOWAIT NULL NUMBER OF OFFLINE ON ONLINE OPTION OR ORDER PCTFREE PRIOR PUBLIC RAW RENAME " +
+        "RESOURCE REVOKE ROW ROWNUM ROWS SELECT SESSION SET SHARE SIZE SMALLINT START SUCCESSFUL SYNONYM " +
+        "SYSDATE TABLE THEN TO TRIGGER UID UNION UNIQUE UPDATE USER VALIDATE VALUES VARCHAR VARCHAR2 VIEW " +
+        "WHENEVER WHERE WITH").Split(' '));
+
     static string Ident(string name, string provider)
     {
         // Oracle folds unquoted names to upper case and the other providers fold them to lower
-        // case, so only names already in that case are left bare. Anything else is wrapped in
-        // double quotes with inner quotes doubled, so "Order" stays quoted on PostgreSQL.
-        var simple = System.Text.RegularExpressions.Regex.IsMatch(name, provider == "Oracle" ? "^[A-Z_][A-Z0-9_$#]*$" : "^[a-z_][a-z0-9_$]*$");
+        // case, so only names already in that case are left bare, unless they are reserved words
+        // such as order or user. Anything else is wrapped in double quotes with inner quotes
+        // doubled, so "Order" stays quoted on PostgreSQL.
+        var simple = System.Text.RegularExpressions.Regex.IsMatch(name, provider == "Oracle" ? "^[A-Z_][A-Z0-9_$#]*$" : "^[a-z_][a-z0-9_$]*$")
+                     && !(provider == "Oracle" ? OracleReserved : PgReserved).Contains(name);
         return simple ? name : "\"" + name.Replace("\"", "\"\"") + "\"";
     }
 
@@ -37,10 +61,11 @@ public partial class MainWindow : Window
             case decimal m: return m.ToString(CultureInfo.InvariantCulture);
             case DateTime dt:
             {
-                // Milliseconds are written only when non-zero, so whole-second values stay short.
-                var s = dt.ToString(dt.Millisecond == 0 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                // The fraction is written only when non-zero, so whole-second values stay short. It
+                // goes down to the microsecond that PostgreSQL keeps, so a now() value still matches.
+                var s = dt.ToString(dt.Ticks % TimeSpan.TicksPerSecond == 0 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture);
                 // Oracle's TO_DATE mask has no fraction, so only the first 19 characters
-                // ("yyyy-MM-dd HH:mm:ss") are passed. Milliseconds are dropped there.
+                // ("yyyy-MM-dd HH:mm:ss") are passed. The fraction is dropped there.
                 return oct ? "TO_DATE('" + s[..19] + "', 'YYYY-MM-DD HH24:MI:SS')" : "'" + s + "'";
             }
             // Only the clock part is used and the offset is discarded.

@@ -41,7 +41,7 @@ public partial class MainWindow
         if (isFolder)
         {
             // 폴더는 글자도 같이 놓는다 — 버튼 폭에 맞춰 글자가 잘리게.
-            var name = new DirectoryInfo(l.Path.TrimEnd('\\', '/')) is { Name: { Length: > 0 } n } ? n : l.Path;
+            var name = new DirectoryInfo(Path.TrimEndingDirectorySeparator(l.Path)) is { Name: { Length: > 0 } n } ? n : l.Path;
             // The button width follows the sidebar state, and the label's MaxWidth leaves 6 pixels
             // of padding so long folder names are trimmed with an ellipsis.
             double bw = _data.SideCollapsed ? 44 : 62;

@@ -312,7 +312,7 @@ public partial class MainWindow : Window
     /// Saving first commits the current entry, so its edits are not lost when Show opens the new
     /// one.
     /// </summary>
-    void Add(Entry n) { SaveAll(); _data.Entries.Add(n); Show(n); }
+    void Add(Entry n) { TrySave(); _data.Entries.Add(n); Show(n); }
     void Show(Entry n)
     { Tabs.SelectedIndex = n.Kind == "work" ? 0 : 1; Refresh(n); Open(n); }
 
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
         if (Selected() is not { Kind: "work" } prev) return;
         // Saving before the prompt makes the previous entry's body and tasks current; the copy
         // filters out lines linked to finished tasks.
-        SaveAll();
+        TrySave();
         if (Ask("다음 업무일지 제목", $"{DateTime.Today:yyyy-MM-dd} 업무일지") is not { } t) return;
         Add(new Entry
         {

@@ -18,9 +18,9 @@ public static class SqlFmt
             // step.
             var s = Lib.Value.Format(sql).Trim();
             // This runs first so LIMIT or OFFSET already on its own line loses its indent before
-            // the same-line split.
-            s = Regex.Replace(s, @"[ \t]*\r?\n[ \t]*(?=(?:LIMIT|OFFSET)\b)", "\n", RegexOptions.IgnoreCase); //   줄 시작의 LIMIT/OFFSET 앞 들여쓰기를 없앤다
-            s = Regex.Replace(s, @"(?<=\S) +(?=(?:LIMIT|OFFSET)\b)", "\n", RegexOptions.IgnoreCase);          //   LIMIT/OFFSET 이 다른 요소와 같은 줄에 있으면 자기 줄로
+            // the same-line split. Quoted strings and comments are matched first and kept as they are.
+            s = Regex.Replace(s, Quoted + @"|[ \t]*\r?\n[ \t]*(?=(?:LIMIT|OFFSET)\b)", m => m.Value[0] is '"' or '\'' or '-' or '/' ? m.Value : "\n", RegexOptions.IgnoreCase | RegexOptions.Singleline); //   줄 시작의 LIMIT/OFFSET 앞 들여쓰기를 없앤다
+            s = Regex.Replace(s, Quoted + @"|(?<=\S) +(?=(?:LIMIT|OFFSET)\b)", m => m.Value[0] is '"' or '\'' or '-' or '/' ? m.Value : "\n", RegexOptions.IgnoreCase | RegexOptions.Singleline);          //   LIMIT/OFFSET 이 다른 요소와 같은 줄에 있으면 자기 줄로
             // Quoted strings and comments are matched by the same pattern and returned unchanged,
             // so keywords inside them keep their case.
             return KwWord.Replace(s, m => m.Value[0] is '"' or '\'' or '-' or '/' ? m.Value : m.Value.ToUpperInvariant()); //   키워드 UPPERCASE(따옴표/주석 안은 건드리지 않음)
@@ -48,6 +48,8 @@ public static class SqlFmt
             UppercaseKeywords = false,
             KeywordStandardization = false       //   SQL 키워드 정규화도 끔 — 원문 표기를 보존
         })));
+    // Quoted strings and comments, which the LIMIT/OFFSET moves skip.
+    private const string Quoted = @"'(?:[^']|'')*'|""[^""]*""|--[^\n]*|/\*.*?\*/";
     // 키워드를 단어 단위로 찾는다 — 따옴표 문자열·주석 안은 건드리지 않는다.
     private static readonly Regex KwWord = new(@"'(?:[^']|'')*'|""[^""]*""|--[^\n]*|/\*.*?\*/|\b(?:select|from|where|having|union|all|limit|offset|set|values|update|insert|into|delete|group|order|by|join|left|right|inner|outer|full|cross|on|as|and|or|not|in|is|null|like|between|exists|case|when|then|else|end|distinct|asc|desc|with)\b", RegexOptions.IgnoreCase | RegexOptions.Singleline);
     /// <summary>
