@@ -48,10 +48,10 @@ public static class SqlFmt
             UppercaseKeywords = false,
             KeywordStandardization = false       //   SQL 키워드 정규화도 끔 — 원문 표기를 보존
         })));
-    // Quoted strings and comments, which the LIMIT/OFFSET moves skip.
+    // Quoted strings and comments, which the LIMIT/OFFSET moves and the keyword pass skip.
     private const string Quoted = @"'(?:[^']|'')*'|""[^""]*""|--[^\n]*|/\*.*?\*/";
     // 키워드를 단어 단위로 찾는다 — 따옴표 문자열·주석 안은 건드리지 않는다.
-    private static readonly Regex KwWord = new(@"'(?:[^']|'')*'|""[^""]*""|--[^\n]*|/\*.*?\*/|\b(?:select|from|where|having|union|all|limit|offset|set|values|update|insert|into|delete|group|order|by|join|left|right|inner|outer|full|cross|on|as|and|or|not|in|is|null|like|between|exists|case|when|then|else|end|distinct|asc|desc|with)\b", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    private static readonly Regex KwWord = new(Quoted + @"|\b(?:select|from|where|having|union|all|limit|offset|set|values|update|insert|into|delete|group|order|by|join|left|right|inner|outer|full|cross|on|as|and|or|not|in|is|null|like|between|exists|case|when|then|else|end|distinct|asc|desc|with)\b", RegexOptions.IgnoreCase | RegexOptions.Singleline);
     /// <summary>
     /// Returns the text after the last space, newline or '(' in the builder, which is the most
     /// recent word.
