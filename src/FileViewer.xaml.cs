@@ -241,9 +241,9 @@ public class FileViewer : Window
                     }
                     break;
                 case AutolinkInline auto:
-                    var h2 = new Hyperlink(new Run(auto.Url)) { Foreground = Link, Tag = auto.Url };
-                    h2.Click += (_, _) => Go(auto.IsEmail ? "mailto:" + auto.Url : auto.Url);
-                    into.Add(h2);
+                    var autoLink = new Hyperlink(new Run(auto.Url)) { Foreground = Link, Tag = auto.Url };
+                    autoLink.Click += (_, _) => Go(auto.IsEmail ? "mailto:" + auto.Url : auto.Url);
+                    into.Add(autoLink);
                     break;
                 case TaskList tl:
                     into.Add(new Run(tl.Checked ? "☑ " : "☐ "));

@@ -88,7 +88,7 @@ public partial class MainWindow : Window
     {
         public TaskItem Task;
         public MainWindow Owner;
-        public Hyperlink Link2;
+        public Hyperlink Link;
         internal bool MatchesTask(Hyperlink h)
         {
             return TaskId(h) == Task.Id;
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         {
             // Puts the caret just past the link and scrolls so the link sits about 20 px below the
             // top, never above offset 0.
-            Owner.Editor.Focus(); Owner.Editor.CaretPosition = Link2.ElementEnd.GetNextInsertionPosition(LogicalDirection.Forward) ?? Link2.ElementEnd; var cr = Link2.ElementStart.GetCharacterRect(LogicalDirection.Forward); Owner.Editor.ScrollToVerticalOffset(Math.Max(0, Owner.Editor.VerticalOffset + cr.Top - 20));
+            Owner.Editor.Focus(); Owner.Editor.CaretPosition = Link.ElementEnd.GetNextInsertionPosition(LogicalDirection.Forward) ?? Link.ElementEnd; var cr = Link.ElementStart.GetCharacterRect(LogicalDirection.Forward); Owner.Editor.ScrollToVerticalOffset(Math.Max(0, Owner.Editor.VerticalOffset + cr.Top - 20));
         }
     }
 
@@ -113,11 +113,11 @@ public partial class MainWindow : Window
 
     private sealed class InlineFilter
     {
-        public Hyperlink Link3;
+        public Hyperlink Link;
         public Func<Inline, bool> Filter;
         internal bool IsNotLink(Inline i)
         {
-            return i != Link3;
+            return i != Link;
         }
     }
 

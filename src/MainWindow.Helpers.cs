@@ -211,10 +211,8 @@ public partial class MainWindow : Window
         }
 
         // 가운데 버튼으로 탭 닫기
-        internal void OnLeftButtonUp(object? s, MouseButtonEventArgs ev)
+        internal void OnMiddleButtonUp(object? s, MouseButtonEventArgs ev)
         {
-            // Although the handler is named for the left button, it acts only on the middle
-            // button.
             if (ev.ChangedButton == MouseButton.Middle)
             {
                 Host.CloseTab(Tab, true, false);

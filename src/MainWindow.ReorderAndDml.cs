@@ -387,22 +387,22 @@ namespace WorkLog
             if (kind != DmlKind.Delete && sets.Count == 0)
             { MessageBox.Show("고칠 컬럼이 없습니다(모든 컬럼이 조건 컬럼입니다)."); return null; }
 
-            string ms = Environment.NewLine;
+            string nl = Environment.NewLine;
             var b = new StringBuilder();
-            if (note != null) b.Append(note).Append(ms);
+            if (note != null) b.Append(note).Append(nl);
             for (int i = 0; i < rows.Count; i++)
             {
                 var row = rows[i];
-                if (i > 0) b.Append(ms);
-                if (kind == DmlKind.Delete) b.Append("DELETE FROM ").Append(table).Append(ms);
+                if (i > 0) b.Append(nl);
+                if (kind == DmlKind.Delete) b.Append("DELETE FROM ").Append(table).Append(nl);
                 else
                 {
-                    b.Append("UPDATE ").Append(table).Append(ms);
-                    b.Append("   SET ").Append(string.Join("," + ms + "       ", sets.Select(c => Ident(c, provider) + " = " + Lit(row[c], provider)))).Append(ms);
+                    b.Append("UPDATE ").Append(table).Append(nl);
+                    b.Append("   SET ").Append(string.Join("," + nl + "       ", sets.Select(c => Ident(c, provider) + " = " + Lit(row[c], provider)))).Append(nl);
                 }
                 // A NULL key needs IS NULL, because "= NULL" never matches any row in SQL.
-                b.Append(" WHERE ").Append(string.Join(ms + "   AND ", keys.Select(k => row[k] is DBNull || row[k] == null
-                    ? Ident(k, provider) + " IS NULL" : Ident(k, provider) + " = " + Lit(row[k], provider)))).Append(';').Append(ms);
+                b.Append(" WHERE ").Append(string.Join(nl + "   AND ", keys.Select(k => row[k] is DBNull || row[k] == null
+                    ? Ident(k, provider) + " IS NULL" : Ident(k, provider) + " = " + Lit(row[k], provider)))).Append(';').Append(nl);
             }
             // Trailing newlines are trimmed. The title counts distinct rows, e.g. 3 cells selected
             // in 2 rows gives "(2행)".
