@@ -67,14 +67,12 @@ public class FileViewer : Window
         }
         else
         {
-            var tb = new TextBox { Text = text, IsReadOnly = true, FontFamily = new FontFamily("Consolas, Malgun Gothic"),
+            body = new TextBox { Text = text, IsReadOnly = true, FontFamily = new FontFamily("Consolas, Malgun Gothic"),
                 FontSize = 14, TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 BorderThickness = new Thickness(0), Background = Brushes.Transparent, Padding = new Thickness(28, 24, 28, 24) };
-            body = tb;
         }
-        var card = new Border { Margin = new Thickness(16), MaxWidth = 980, CornerRadius = new CornerRadius(12),
+        Content = new Border { Margin = new Thickness(16), MaxWidth = 980, CornerRadius = new CornerRadius(12),
             Background = Brushes.White, BorderBrush = Line, BorderThickness = new Thickness(1), Child = body };
-        Content = card;
     }
 
     /// <summary>
@@ -139,7 +137,7 @@ public class FileViewer : Window
                 var code = new StringBuilder();
                 // AppendLine leaves a trailing newline, so every code block ends with one empty
                 // line inside its shaded box.
-                for (int i = 0; i < fc.Lines.Count; i++) { var l = fc.Lines.Lines[i]; code.AppendLine(l.Slice.ToString()); }
+                for (int i = 0; i < fc.Lines.Count; i++) code.AppendLine(fc.Lines.Lines[i].Slice.ToString());
                 yield return new Paragraph(new Run(code.ToString()))
                 {
                     FontFamily = new FontFamily("Consolas, Malgun Gothic"), FontSize = 13,
@@ -149,7 +147,7 @@ public class FileViewer : Window
                 break;
             case CodeBlock cb:
                 var cc = new StringBuilder();
-                for (int i = 0; i < cb.Lines.Count; i++) { var l = cb.Lines.Lines[i]; cc.AppendLine(l.Slice.ToString()); }
+                for (int i = 0; i < cb.Lines.Count; i++) cc.AppendLine(cb.Lines.Lines[i].Slice.ToString());
                 yield return new Paragraph(new Run(cc.ToString()))
                 {
                     FontFamily = new FontFamily("Consolas, Malgun Gothic"), FontSize = 13,
@@ -213,7 +211,7 @@ public class FileViewer : Window
                 case LiteralInline lit: into.Add(new Run(lit.Content.ToString())); break;
                 // A soft line break becomes a space, joining lines the way Markdown reflows a
                 // paragraph.
-                case LineBreakInline br: into.Add(br.IsHard ? new LineBreak() : (System.Windows.Documents.Inline)new Run(" ")); break;
+                case LineBreakInline br: into.Add(br.IsHard ? new LineBreak() : new Run(" ")); break;
                 case CodeInline code:
                     into.Add(new Run(code.Content) { FontFamily = new FontFamily("Consolas, Malgun Gothic"), FontSize = 13.5,
                         Background = CodeBg, Foreground = new SolidColorBrush(Color.FromRgb(0xC2, 0x41, 0x0C)) });

@@ -182,7 +182,7 @@ public partial class MainWindow
             from e in _data.Trash.Where(e => e.Title.Contains(q.Trim(), IgnoreCase))
                               .OrderByDescending(e => e.DeletedAt)
             select new PickItem(e.Title, $"{(e.Kind == "work" ? "업무" : "정보")}  ·  삭제 {e.DeletedAt:MM-dd HH:mm}",
-                    (System.Action)(() => { _data.Trash.Remove(e); e.DeletedAt = null; _data.Entries.Add(e); Store.Save(_data); Show(e); })), "")?.Run?.Invoke();
+                    () => { _data.Trash.Remove(e); e.DeletedAt = null; _data.Entries.Add(e); Store.Save(_data); Show(e); }), "")?.Run?.Invoke();
     }
 
     private void EmptyTrash()
@@ -204,7 +204,7 @@ public partial class MainWindow
             let when = Path.GetFileNameWithoutExtension(f)[(Path.GetFileNameWithoutExtension(Store.FilePath).Length + 1)..]
             select new PickItem((when is [_, _, _, _, _, _, _, _] ? $"{when[..4]}-{when[4..6]}-{when[6..]} 백업" : Path.GetFileName(f)),
                     $"{new FileInfo(f).Length / 1024:N0} KB  ·  {Path.GetFileName(f)}",
-                    (System.Action)(() => RestoreBackup(f))), "")?.Run?.Invoke();
+                    () => RestoreBackup(f)), "")?.Run?.Invoke();
     }
 
     private void RestoreBackup(string file)

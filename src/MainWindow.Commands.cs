@@ -342,8 +342,7 @@ public partial class MainWindow
             ToolTip = "클릭하면 이동"
         };
         // A trailing space run gives the caret a spot outside the hyperlink.
-        var r = new Run(" ", h.ElementEnd);
-        Editor.CaretPosition = r.ElementEnd;
+        Editor.CaretPosition = new Run(" ", h.ElementEnd).ElementEnd;
     }
 
     void Editor_Navigate(object s, System.Windows.Navigation.RequestNavigateEventArgs e)

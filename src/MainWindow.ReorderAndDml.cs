@@ -333,8 +333,7 @@ namespace WorkLog
         {
             try
             {
-                var tuple = await ComposeDml(kind);
-                if (tuple is { } t) new DmlWindow(this, t.Conn, t.Title, t.Sql).ShowDialog();
+                if (await ComposeDml(kind) is { } t) new DmlWindow(this, t.Conn, t.Title, t.Sql).ShowDialog();
             }
             catch (Exception ex) { MessageBox.Show("쿼리를 만들지 못했습니다." + Environment.NewLine + Environment.NewLine + ex.Message); }
         }
@@ -444,8 +443,7 @@ namespace WorkLog
                 else
                     sql = "select a.attname from pg_index i join pg_attribute a on a.attrelid = i.indrelid and a.attnum = any(i.indkey) " +
                           "where i.indrelid = '" + table.Replace("'", "''") + "'::regclass and i.indisprimary order by a.attnum";
-                var t2 = await Db.QueryAsync(conn, sql, default, 100000);
-                return t2.Rows.Cast<DataRow>().Select(r => r[0]?.ToString() ?? "").Where(x => x != "").ToList();
+                return (await Db.QueryAsync(conn, sql, default, 100000)).Rows.Cast<DataRow>().Select(r => r[0]?.ToString() ?? "").Where(x => x != "").ToList();
             }
             catch { return new List<string>(); }   // metadata not accessible (e.g. permission) → fallback note
         }

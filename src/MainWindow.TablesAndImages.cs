@@ -318,11 +318,7 @@ public partial class MainWindow
             // displayed width.
             double nat = (img.Source as BitmapSource)?.Width ?? img.ActualWidth;
             foreach (int p in new[] { 25, 50, 75, 100 })
-            {
-                // The loop value is copied so each menu lambda keeps its own percentage.
-                int v = p;
-                menu.Items.Add(Mi($"이미지 크기 {v}%", () => SetImgWidth(img, nat * v / 100)));
-            }
+                menu.Items.Add(Mi($"이미지 크기 {p}%", () => SetImgWidth(img, nat * p / 100)));
             menu.Items.Add(Mi("이미지 너비 지정…", () =>
             {
                 if (double.TryParse(Ask("이미지 너비 (px)", img.ActualWidth.ToString("0")), out var w)) SetImgWidth(img, w);
