@@ -17,7 +17,7 @@ namespace WorkLog
         Style SelHeaderStyle => _selHeaderStyle ??= new Style(typeof(DataGridColumnHeader), TryFindResource(typeof(DataGridColumnHeader)) as Style)
         {
             Setters = { new Setter(BackgroundProperty, new SolidColorBrush(Color.FromRgb(255, 227, 208))),
-                        new Setter(BorderBrushProperty, new SolidColorBrush(Color.FromRgb(242, 106, 33))) }
+                        new Setter(BorderBrushProperty, AccentBrush) }
         };
         void UpperHeader(DataGridAutoGeneratingColumnEventArgs e)
         {
@@ -187,7 +187,7 @@ namespace WorkLog
                     // tallest value, 22, is 154 px high, so its top is at y = 50, below the title.
                     // All bars end on the baseline y = 204, and labels sit under it at y = 212.
                     double x = 48 + i * 98, h = v[i] * 7;
-                    dc.DrawRoundedRectangle(i == 3 ? new SolidColorBrush(Color.FromRgb(242, 106, 33)) : new SolidColorBrush(Color.FromRgb(124, 140, 245)),
+                    dc.DrawRoundedRectangle(i == 3 ? AccentBrush : new SolidColorBrush(Color.FromRgb(124, 140, 245)),
                         null, new Rect(x, 204 - h, 56, h), 6, 6);
                     dc.DrawText(new FormattedText(lb[i], System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, tf, 14, Brushes.White, 1), new Point(x + 20, 212));
                 }
@@ -310,7 +310,6 @@ namespace WorkLog
             b.AllowDrop = true;
             Brush? origBrush = b.BorderBrush;
             var origThick = b.BorderThickness;
-            if (!cur) { b.MouseEnter += (_, _) => { }; b.MouseLeave += (_, _) => { }; }
             // This runs after the preview handler below has cleared the start point. A drag start
             // is recorded only when there is more than one tab to reorder.
             b.MouseLeftButtonDown += (_, ev) => { if (_tabs.Count > 1) { _tabDragEntry = e; _tabDragStart = ev.GetPosition(this); } };
